@@ -23,10 +23,15 @@ namespace CheckerTests
 
         public SQLServerCheckerTests()
         {
-            Dispose();
+            StopInstance();
         }
 
         public void Dispose()
+        {
+            StopInstance();
+        }
+
+        static void StopInstance()
         {
             if (!File.Exists(PidFile))
                 return;
