@@ -194,8 +194,8 @@ namespace CompressedChecker
                 }
             }
 
-            // On a 64bit system, this will either return the Program Files (x86) system folder path when running as a 32 bit process or the Program Files system folder when running as a 64 bit process
-            di = new DirectoryInfo(Environment.GetEnvironmentVariable("ProgramFiles"));
+            // On a 64bit system, ProgramW6432 holds the native Program Files system folder for 32 and 64 bit processes alike (ProgramFiles points a 32 bit process at Program Files (x86)); a 32bit system only sets ProgramFiles
+            di = new DirectoryInfo(Environment.GetEnvironmentVariable("ProgramW6432") ?? Environment.GetEnvironmentVariable("ProgramFiles"));
 
             if (DecipherAttributes(di.Attributes))
             {
