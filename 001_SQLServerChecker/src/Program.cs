@@ -19,8 +19,8 @@ namespace SQLServerChecker
         static int Main(string[] args)
         {
             Console.Title = "SQLServerChecker";
-            string EventLogName = "SQLServerChecker";
-            string EventLogSource = "Application";
+            string EventLogSource = "SQLServerChecker";
+            string EventLogName = "Application";
             Dictionary<int, string> ExitCodeText = new Dictionary<int, string>();
             
             ExitCodeText.Add(0, "Success");
@@ -84,8 +84,8 @@ namespace SQLServerChecker
             {
                 // Registering the event source can fail without sufficient rights; the failure is
                 // only shown and does not change the exit code.
-                if (!EventLog.SourceExists(EventLogName))
-                    EventLog.CreateEventSource(EventLogName, EventLogSource);
+                if (!EventLog.SourceExists(EventLogSource))
+                    EventLog.CreateEventSource(EventLogSource, EventLogName);
             }
             catch (Exception ex)
             {
