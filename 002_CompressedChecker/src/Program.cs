@@ -174,7 +174,7 @@ namespace CompressedChecker
         private static int CheckForCompression()
         {
             // Define initial exit code/warning level
-            var exitExode = 0; // Drive not compressed
+            var exitCode = 0; // Drive not compressed
 
             // Get DirectoryInfo object for Program Files folder based on OS bit version (also takes care of WoW auto generated and thus unflagged Program Files (x86) folder in a 64bit OS)
             DirectoryInfo di;
@@ -204,7 +204,7 @@ namespace CompressedChecker
             }
 
 
-            return exitExode;
+            return exitCode;
         }
 
 
